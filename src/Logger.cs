@@ -5,6 +5,11 @@ using System.Windows.Forms;
 namespace TelmeNo
 {
     /// <summary>
+    /// Logger levels in filter order: a message is written when its level is not above Logger.currLevel.
+    /// </summary>
+    public enum LogLevel { None, Error, Warning, Verbose }
+
+    /// <summary>
     /// Writes to the Windows Application event log under source "TelmeNo", and can also show
     /// messages in a ListBox.
     /// </summary>

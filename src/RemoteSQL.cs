@@ -11,6 +11,11 @@ using System.Xml.Linq;
 
 namespace TelmeNo
 {
+    /// <summary>
+    /// A remote query's progress: New (to run), Result (run, to send), Sent.
+    /// </summary>
+    public enum RqrStatus { New, Result, Sent }
+
     public class RemoteSQL
     {
         /// <summary>
