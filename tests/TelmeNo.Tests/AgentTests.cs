@@ -28,14 +28,6 @@ namespace TelmeNo.Tests
             }
         }
 
-        static string Put(Service ws, string relPath, string text = "x")
-        {
-            string path = Path.Combine(ws.Dir, relPath);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, text);
-            return path;
-        }
-
         static string[] Files(string dir) => Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Select(f => f.Substring(dir.Length + 1)).OrderBy(f => f).ToArray();
 
         [Fact]
@@ -43,10 +35,10 @@ namespace TelmeNo.Tests
         {
             using (Service ws = new Service())
             {
-                Put(ws, "import/a.txt", "A");
-                Put(ws, "import/sub/b.pdf");
-                Put(ws, "import/sub/b.xml", "<b/>");
-                Put(ws, "import/c.doc");
+                ws.Write("import/a.txt", "A");
+                ws.Write("import/sub/b.pdf");
+                ws.Write("import/sub/b.xml", "<b/>");
+                ws.Write("import/c.doc");
                 using (ListBox list = new ListBox())
                 {
                     SOLVERENAgent.RunFilesImportCheck(ws.Config(), list);
@@ -76,9 +68,9 @@ namespace TelmeNo.Tests
         {
             using (Service ws = new Service())
             {
-                Put(ws, "archive/a.txt", "old");
-                Put(ws, "archive/a_1.txt", "old");
-                Put(ws, "import/a.txt", "new");
+                ws.Write("archive/a.txt", "old");
+                ws.Write("archive/a_1.txt", "old");
+                ws.Write("import/a.txt", "new");
                 SOLVERENAgent.RunFilesImportCheck(ws.Config());
                 Assert.Equal("new", File.ReadAllText(Path.Combine(ws.Dir, "archive", "a_2.txt")));
             }
@@ -89,8 +81,8 @@ namespace TelmeNo.Tests
         {
             using (Service ws = new Service())
             {
-                ws.Write("processes.txt", "");
-                string file = Put(ws, "import/a.txt");
+                ws.Write("ws/processes.txt", "");
+                string file = ws.Write("import/a.txt");
                 SOLVERENAgent.RunFilesImportCheck(ws.Config());
                 Assert.True(File.Exists(file));
                 Assert.False(Directory.Exists(ws.InData("cases")));

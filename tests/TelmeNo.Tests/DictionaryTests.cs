@@ -57,7 +57,7 @@ namespace TelmeNo.Tests
         {
             using (Service ws = new Service())
             {
-                ws.Write("agents/agent1/dictionaries.json", File.ReadAllText(ws.InData("agents", "agent1", "dictionaries.json")).Replace("\"items\"", "\"nosuchtable\""));
+                ws.Write("ws/agents/agent1/dictionaries.json", File.ReadAllText(ws.InData("agents", "agent1", "dictionaries.json")).Replace("\"items\"", "\"nosuchtable\""));
                 DictConfig conf = ws.Config();
                 SOLVERENAgent.Run(conf, DateTime.Now);
                 Assert.StartsWith("ERROR: ", conf.Dictionaries[0].LastSyncInfo);

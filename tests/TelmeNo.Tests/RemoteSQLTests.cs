@@ -41,7 +41,7 @@ namespace TelmeNo.Tests
             {
                 string pars = "<params><param name='d' type='datetime'>2100-01-01T00:00:00</param><param name='n' type='numeric'>2.5</param>"
                     + "<param name='s' type='string'> Fruit </param><param name='i' type='int'>1</param><param name='b' type='bool'>true</param></params>";
-                ws.Write("agents/agent1/remotesql.xml", new XElement("root",
+                ws.Write("ws/agents/agent1/remotesql.xml", new XElement("root",
                     Query(ws, 11, "SELECT count(*) FROM items WHERE (modified < ? OR modified IS NULL) AND id > ? AND name <> ? AND parent = ? AND ?", "", pars),
                     Query(ws, 12, "UPDATE items SET name = name WHERE parent = 1", "none"),
                     Query(ws, 13, "SELECT id, name FROM items WHERE id = 1", "JSON"),

@@ -25,7 +25,7 @@ namespace TelmeNo.Tests
             Data = Path.Combine(Dir, "ws");
             string sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
             foreach (string f in Directory.GetFiles(sample, "*", SearchOption.AllDirectories))
-                Write(f.Substring(sample.Length + 1), File.ReadAllText(f).Replace("/tmp/telmeno", Dir));
+                Write("ws/" + f.Substring(sample.Length + 1), File.ReadAllText(f).Replace("/tmp/telmeno", Dir));
             Directory.CreateDirectory(Path.Combine(Dir, "archive"));
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
@@ -51,11 +51,13 @@ namespace TelmeNo.Tests
 
         public string InData(params string[] parts) => Path.Combine(new[] { Data }.Concat(parts).ToArray());
 
-        public void Write(string relPath, string text)
+        /// <summary>Writes a file under the test folder (the stand-in's data folder is "ws").</summary>
+        public string Write(string relPath, string text = "x")
         {
-            string path = InData(relPath);
+            string path = Path.Combine(Dir, relPath);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
+            return path;
         }
 
         public void Dispose()
