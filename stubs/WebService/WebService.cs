@@ -189,7 +189,8 @@ namespace TelmeNo.Stubs
         string ImportFile(string prcId, string fileName, byte[] bytes, string xml)
         {
             if (!File.ReadAllLines(Path.Combine(data, "processes.txt")).Contains(prcId)) return "error: unknown process " + prcId;
-            string caseId = (Directory.GetDirectories(Path.GetDirectoryName(Written("cases", prcId, "x"))).Length + 1).ToString();
+            string cases = Path.Combine(data, "cases", prcId);
+            string caseId = (Directory.Exists(cases) ? Directory.GetDirectories(cases).Length + 1 : 1).ToString();
             File.WriteAllBytes(Written("cases", prcId, caseId, Path.GetFileName(fileName)), bytes);
             if (xml != "") File.WriteAllText(Written("cases", prcId, caseId, "import.xml"), xml);
             return caseId;

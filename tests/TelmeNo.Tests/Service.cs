@@ -38,14 +38,12 @@ namespace TelmeNo.Tests
             SOLVERENWebServConnector.Clear();
         }
 
-        public string Url => stub.Url;
-
         /// <summary>The sample settings file, saved in the test folder, with the given password.</summary>
         public DictConfig Config(string password = "secret")
         {
             string xml = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DictConfig.xml"));
             string file = Path.Combine(Dir, "DictConfig.xml");
-            File.WriteAllText(file, xml.Replace("http://127.0.0.1:8090/", Url).Replace(">secret<", ">" + password + "<"));
+            File.WriteAllText(file, xml.Replace("http://127.0.0.1:8090/", stub.Url).Replace(">secret<", ">" + password + "<"));
             return new DictConfig(file);
         }
 
