@@ -34,6 +34,7 @@ namespace TelmeNo
         public const string TagLastSync = "lastsync";
         public const string TagSyncInterval = "syncinterval";
         public const string TagLastSyncInfo = "lastsyncinfo";
+        public const string TagQueryType = "querytype";
 
         public static TimeSpan Second = new TimeSpan(0, 0, 1);
         public static TimeSpan Minute = new TimeSpan(0, 1, 0);
@@ -123,6 +124,10 @@ namespace TelmeNo
             XElement elIDParCol = el.Element(TagIDParCol);
             if (elIDParCol != null) IDParCol = elIDParCol.Value;
 
+            // A file without the node, or with an unknown type, keeps Table.
+            XElement elQueryType = el.Element(TagQueryType);
+            QueryType tmpType;
+            if (elQueryType != null && Enum.TryParse(elQueryType.Value, out tmpType)) DictQueryType = tmpType;
 
             XElement elLastSync = el.Element(TagLastSync);
             if (elLastSync != null && !string.IsNullOrEmpty(elLastSync.Value))
@@ -228,8 +233,8 @@ namespace TelmeNo
 
             if (DictQueryType == QueryType.Table)
             {
-                List<string> l = new List<string> { IDCol, ValueCol, DescCol, IDParCol, SortByCol };
-                // Empty optional columns are left out, and a column used twice, such as sort =
+                List<string> l = new List<string> { IDCol, ValueCol, DescCol, IDParCol };
+                // Empty optional columns are left out, and a column used twice, such as desc =
                 // name, is selected once.
                 l = l.Where(c => !string.IsNullOrWhiteSpace(c)).Distinct().ToList();
                 sql = "Select " + string.Join(", ", l) + " FROM " + Query;
@@ -352,6 +357,7 @@ namespace TelmeNo
             el.Add(new XElement(TagLastSync, LastSync.ToString(DateString)));
             el.Add(new XElement(TagSyncInterval, SyncInterval.ToString()));
             el.Add(new XElement(TagLastSyncInfo, LastSyncInfo));
+            el.Add(new XElement(TagQueryType, DictQueryType));
 
             return el;
         }

@@ -86,7 +86,9 @@ namespace TelmeNo
                 if (rsqlIn.Contains(tagRoot))
                 {
                     List<RemoteSQL> lst = ReadRemoteSQLFromXML(rsqlIn);
-                    rswc.AddRange(lst);
+                    // A query still pending in the local file is handled from there alone, so it is
+                    // neither run nor sent twice.
+                    rswc.AddRange(lst.Where(n => !rswc.Exists(r => r.Id == n.Id)).ToList());
                     Logger.Log(LogLevel.Verbose, "SOLVERENAgent.RemoteSQL: GetRemoteSQLQueries returned: " + rswc.Count.ToString() + " \"" + HideConnections(rsqlIn) + "\"");
                 }
                 else
@@ -218,6 +220,9 @@ namespace TelmeNo
                                                 // Line breaks inside a value become spaces, so each
                                                 // record keeps to one line.
                                                 if (!string.IsNullOrEmpty(value)) value = value.Replace("\r\n", " ").Replace("\n", " ").Replace("\r", " ");
+                                                // A value holding the separator or a quote is quoted, with its
+                                                // quotes doubled, so the record keeps its fields.
+                                                if (!string.IsNullOrEmpty(value) && (value.Contains(";") || value.Contains("\""))) value = "\"" + value.Replace("\"", "\"\"") + "\"";
                                                 if (i > 0) sbr.Append(";");
                                                 sbr.Append(value);
                                             }

@@ -233,9 +233,9 @@ namespace TelmeNo
         public static string CompressData(string input)
         {
             
-            var inputBytes = Encoding.ASCII.GetBytes(input);
+            var inputBytes = Encoding.UTF8.GetBytes(input);
             byte[] compressedBytes = CompressData(inputBytes);
-            return Encoding.ASCII.GetString(compressedBytes);
+            return Convert.ToBase64String(compressedBytes);
         }
         public static byte[] CompressData(byte[] inputArray)
         {
@@ -265,7 +265,7 @@ namespace TelmeNo
                         if (!string.IsNullOrEmpty(fld.FileImportPath) && Directory.Exists(fld.FileImportPath))
                         {
                             Logger.LogToList("SOLVERENAgent::RunFilesImportCheck: Importing from " + fld.FileImportPath + " for process " + fld.PrcTitle, lstFilesInfo);
-                            if (!string.IsNullOrEmpty(fld.FileArchivePath) && !CheckWriteRights(fld.FileArchivePath, lstFilesInfo)) return;
+                            if (!string.IsNullOrEmpty(fld.FileArchivePath) && !CheckWriteRights(fld.FileArchivePath, lstFilesInfo)) continue;
 
                             List<string> acceptedTypes = null;
                             if (!string.IsNullOrEmpty(fld.FileTargetAttExt))

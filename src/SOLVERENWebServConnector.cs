@@ -22,9 +22,9 @@ namespace TelmeNo
         {
             if (api != null) return;
             testStr = "";
-            api = new SOLVERENConnector.SOLVERENConnector();
-            api.Url = config.GetWsUrlConnector();
-            api.UseDefaultCredentials = true;
+            SOLVERENConnector.SOLVERENConnector client = new SOLVERENConnector.SOLVERENConnector();
+            client.Url = config.GetWsUrlConnector();
+            client.UseDefaultCredentials = true;
             AMODWebAPIHeader head = new AMODWebAPIHeader();
             if (!config.wsUseIntSec)
             {
@@ -38,9 +38,12 @@ namespace TelmeNo
                 }
                 head.Password = pass;
             }
-            api.AMODWebAPIHeaderValue = head;
-            testStr= api.AuthenticateUser();            
+            client.AMODWebAPIHeaderValue = head;
+            testStr= client.AuthenticateUser();            
             head.AuthenticatedToken = testStr;
+            // Kept only when set up in full, so after a failure above the next call sets it up
+            // again.
+            api = client;
         }
 
         public static string Test(DictConfig config)

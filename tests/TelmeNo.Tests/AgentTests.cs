@@ -8,6 +8,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using Xunit;
 
 namespace TelmeNo.Tests
@@ -90,6 +91,31 @@ namespace TelmeNo.Tests
         }
 
         [Fact]
+        public void AMissingArchiveSkipsOnlyItsFolder()
+        {
+            using (Service ws = new Service())
+            {
+                XElement folders = XElement.Load(ws.InData("agents", "agent1", "folders.xml"));
+                XElement noArchive = new XElement(folders.Element("FileImportSettings"));
+                noArchive.Element("FileArchivePath").Value += "-missing";
+                folders.AddFirst(noArchive);
+                folders.Save(ws.InData("agents", "agent1", "folders.xml"));
+                ws.Write("import/a.txt");
+                SOLVERENAgent.RunFilesImportCheck(ws.Config());
+                Assert.True(File.Exists(Path.Combine(ws.Dir, "archive", "a.txt")));
+            }
+        }
+
+        [Fact]
+        public void CompressDataStringReadsBack()
+        {
+            string text = "Zażółć gęślą jaźń";
+            using (GZipStream gz = new GZipStream(new MemoryStream(Convert.FromBase64String(SOLVERENAgent.CompressData(text))), CompressionMode.Decompress))
+            using (StreamReader reader = new StreamReader(gz, Encoding.UTF8))
+                Assert.Equal(text, reader.ReadToEnd());
+        }
+
+        [Fact]
         public void CheckExtensionAcceptsListedTypes()
         {
             List<string> txt = new List<string> { ".txt", "pdf" };
@@ -110,6 +136,12 @@ namespace TelmeNo.Tests
                 conf.wsEncPass = true;
                 conf.wsPass = Convert.ToBase64String(ProtectedData.Protect(Encoding.ASCII.GetBytes("secret"), null, DataProtectionScope.LocalMachine));
                 Assert.Equal("Connection test successful !", SOLVERENAgent.TestSOLVERENConnection(conf, DateTime.Now, false));
+
+                // A password that cannot be decrypted fails its job alone; the next job signs in anew.
+                conf.wsPass = "secret";
+                SOLVERENAgent.RunDashboardSourceCheck(conf);
+                SOLVERENAgent.RunDashboardSourceCheck(ws.Config());
+                Assert.True(File.Exists(ws.InData("dashboards", "1.gz")));
             }
         }
 

@@ -90,6 +90,8 @@ namespace TelmeNo.Tests
             di.ModifDateCol = "modified";
             di.SortByCol = "name";
             Assert.Equal("Select id, name FROM items WHERE (modified > ? OR modified IS NULL)  ORDER BY name", di.GetSQL());
+            di.SortByCol = "name DESC NULLS LAST, id";
+            Assert.Equal("Select id, name FROM items WHERE (modified > ? OR modified IS NULL)  ORDER BY name DESC NULLS LAST, id", di.GetSQL());
             di.Query = "items WHERE parent = 1";
             Assert.Contains("WHERE parent = 1 AND (modified > ?", di.GetSQL());
             di = Item("SELECT id, name FROM items ORDER BY id", DictConfigItem.QueryType.SQLQuery);

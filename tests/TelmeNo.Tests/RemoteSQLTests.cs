@@ -64,15 +64,19 @@ namespace TelmeNo.Tests
         {
             using (Service ws = new Service())
             {
+                // A query whose result differs on each run shows that the kept result is sent, once.
+                ws.Write("ws/agents/agent1/remotesql.xml", new XElement("root", Query(ws, 1, "SELECT clock_timestamp()::text", "")).ToString());
                 // A folder where the stand-in stores the result makes it fail.
                 Directory.CreateDirectory(ws.InData("results", "1.xml"));
                 SOLVERENAgent.RunRemoteSQLCheck(ws.Config());
-                Assert.Equal("Result", XElement.Parse(Pending()).Element("remotesql").Element("status").Value);
+                XElement kept = XElement.Parse(Pending()).Element("remotesql");
+                Assert.Equal("Result", kept.Element("status").Value);
 
+                // The service hands the query out again, as it has no result yet.
                 Directory.Delete(ws.InData("results", "1.xml"));
                 SOLVERENAgent.RunRemoteSQLCheck(ws.Config());
                 Assert.Equal("<root />", Pending());
-                Assert.Contains("2;Apples", Result(ws, 1).Element("result").Value);
+                Assert.Equal(kept.Element("result").Value, Result(ws, 1).Element("result").Value);
             }
         }
 

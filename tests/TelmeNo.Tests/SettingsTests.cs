@@ -14,11 +14,12 @@ namespace TelmeNo.Tests
             using (Service ws = new Service())
             {
                 DictConfig conf = ws.Config();
-                conf.Dictionaries.Add(new DictConfigItem(conf, "T") { ODBCConn = "DSN=x", Query = "items", IDCol = "id", ValueCol = "name", SortByCol = "name", ModifDateCol = "m", LastSync = new DateTime(2026, 5, 4, 3, 2, 1), SyncInterval = TimeSpan.FromMinutes(90), LastSyncInfo = "2 rows(s) sent." });
+                conf.Dictionaries.Add(new DictConfigItem(conf, "T") { ODBCConn = "DSN=x", Query = "items", DictQueryType = DictConfigItem.QueryType.SQLQuery, IDCol = "id", ValueCol = "name", SortByCol = "name", ModifDateCol = "m", LastSync = new DateTime(2026, 5, 4, 3, 2, 1), SyncInterval = TimeSpan.FromMinutes(90), LastSyncInfo = "2 rows(s) sent." });
                 conf.Save();
                 DictConfig loaded = new DictConfig(conf.xmlFileName);
                 Assert.Equal(conf.ToXML(), loaded.ToXML());
                 Assert.Equal(TimeSpan.FromMinutes(90), loaded.Dictionaries.Single().SyncInterval);
+                Assert.Equal(DictConfigItem.QueryType.SQLQuery, loaded.Dictionaries.Single().DictQueryType);
             }
         }
 
