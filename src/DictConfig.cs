@@ -41,7 +41,7 @@ namespace TelmeNo
             // is never appended twice.
             if (tmp.EndsWith(WsUrlConnector)) return wsUrl;
             if (tmp.EndsWith("/")) return tmp + WsUrlConnector;
-            return tmp + "/webserviceanon/SOLVERENConnector.asmx";
+            return tmp + "/" + WsUrlConnector;
         }
 
         public DictConfig()

@@ -141,7 +141,7 @@ namespace TelmeNo
             XElement elSyncInterval = el.Element(TagSyncInterval);
             if (elSyncInterval != null && !string.IsNullOrEmpty(elSyncInterval.Value))
             {
-                TimeSpan tmpTs = new TimeSpan(1, 0, 0);
+                TimeSpan tmpTs = Hour;
                 // TimeSpan text such as "01:00:00" or "1.00:00:00" (one day). Invalid text keeps
                 // the one-hour default.
                 if (TimeSpan.TryParse(elSyncInterval.Value, out tmpTs)) SyncInterval = tmpTs;
@@ -344,7 +344,7 @@ namespace TelmeNo
 
             // Element and tag names must match the constructor above, or Save followed by a reload
             // would lose fields.
-            XElement el = new XElement("dictionary");
+            XElement el = new XElement(DictConfig.TagOneDict);
             el.Add(new XElement(TagTitle, Title));
             el.Add(new XElement(TagODBCConn, ODBCConn));
             el.Add(new XElement(TagQuery, Query));

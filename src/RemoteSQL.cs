@@ -571,7 +571,7 @@ namespace TelmeNo
             root.Add(new XElement(tagCaseId, CaseId));
             root.Add(new XElement(tagODBCS, ODBCS));
             root.Add(new XElement(tagQuery, Query));
-            root.Add(new XElement("params", Params));
+            root.Add(new XElement(tagParams, Params));
             root.Add(new XElement(tagStatus, Status.ToString()));
             root.Add(new XElement(tagQueryType, QueryType.ToLower()));
             root.Add(new XElement(tagResultField, ResultField));
