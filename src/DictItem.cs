@@ -43,8 +43,7 @@ namespace TelmeNo
                 elDict.Add(elItem);
             }
 
-            string ret = elDict.ToString();
-            return ret;
+            return elDict.ToString();
         }
         /// <summary>
         /// Unlike the XML form, items without an id or name are skipped here. Example result:

@@ -165,7 +165,7 @@ namespace TelmeNo
                         string err = di.CheckIntegrity();
                         if (!string.IsNullOrEmpty(err)) sb.Append(Environment.NewLine + " " + di.ToString() + ": " + err);
                         List<DictItem> items = di.GetData();                        
-                        string amod = DictItem.ToAMODxmlAll(di.Title, items);
+                        DictItem.ToAMODxmlAll(di.Title, items);
                     }
                     catch (Exception e)
                     {
