@@ -72,12 +72,12 @@ namespace TelmeNo
         {
             // Starts as null so the finally block can tell that the local file failed to load;
             // SaveRemoteSQL returns on null and leaves the pending file untouched.
-            List<RemoteSQL> rswc = null;
+            List<RemoteSQL> queries = null;
             try
             {
                 // get remote sql
 
-                rswc = LoadRemoteSQLFromFile();
+                queries = LoadRemoteSQLFromFile();
 
                 string rsqlIn = SOLVERENWebServConnector.GetRemoteSQLQueries(config);
 
@@ -88,15 +88,15 @@ namespace TelmeNo
                     List<RemoteSQL> lst = ReadRemoteSQLFromXML(rsqlIn);
                     // A query still pending in the local file is handled from there alone, so it is
                     // neither run nor sent twice.
-                    rswc.AddRange(lst.Where(n => !rswc.Exists(r => r.Id == n.Id)).ToList());
-                    Logger.Log(LogLevel.Verbose, "SOLVERENAgent.RemoteSQL: GetRemoteSQLQueries returned: " + rswc.Count.ToString() + " \"" + HideConnections(rsqlIn) + "\"");
+                    queries.AddRange(lst.Where(n => !queries.Exists(r => r.Id == n.Id)).ToList());
+                    Logger.Log(LogLevel.Verbose, "SOLVERENAgent.RemoteSQL: GetRemoteSQLQueries returned: " + queries.Count.ToString() + " \"" + HideConnections(rsqlIn) + "\"");
                 }
                 else
                 {
                     Logger.Log(LogLevel.Error, "SOLVERENAgent.RemoteSQL: GetRemoteSQLQueries returned: \"" + rsqlIn + "\"");
                 }
-                foreach (RemoteSQL rws in rswc)
-                    rws.Handle(config);
+                foreach (RemoteSQL item in queries)
+                    item.Handle(config);
             }
             catch (Exception ex)
             {
@@ -107,7 +107,7 @@ namespace TelmeNo
                 // The id file is written before the pending file so that ids sent in this cycle
                 // are on record before SaveRemoteSQL filters against them.
                 saveOldIds();
-                SaveRemoteSQL(rswc);
+                SaveRemoteSQL(queries);
             }
         }
 
@@ -327,16 +327,16 @@ namespace TelmeNo
 
             // READ XML
 
-            XDocument xdso = XDocument.Parse(Params);
-            if (xdso == null) throw new Exception("RqrStatus::HandleParams: Failed to parse xml \"" + Params + "\"");
+            XDocument doc = XDocument.Parse(Params);
+            if (doc == null) throw new Exception("RqrStatus::HandleParams: Failed to parse xml \"" + Params + "\"");
             // Only a root element named "params" is accepted. Any param element at any depth below
             // it is used.
-            XElement root = xdso.Element(tagParParams);
+            XElement root = doc.Element(tagParParams);
             if (root == null) throw new Exception("RqrStatus::HandleParams: No node \"params\"");
-            List<XElement> lsttask = root.Descendants(tagParPar).ToList();
-            if (lsttask == null || lsttask.Count == 0) return;
+            List<XElement> elements = root.Descendants(tagParPar).ToList();
+            if (elements == null || elements.Count == 0) return;
 
-            foreach (XElement el in lsttask)
+            foreach (XElement el in elements)
             {
                 // A missing name or type attribute throws here, and Handle turns that into the
                 // Error text.
@@ -380,9 +380,9 @@ namespace TelmeNo
         {
             try
             {
-                XDocument xdso = XDocument.Parse(xml);
-                xdso.Descendants(tagODBCS).Remove();
-                return xdso.ToString();
+                XDocument doc = XDocument.Parse(xml);
+                doc.Descendants(tagODBCS).Remove();
+                return doc.ToString();
             }
             catch (Exception)
             {
@@ -398,11 +398,11 @@ namespace TelmeNo
         {
             string xmlFile = AgentTools.RemoteSqlXmlFile;
             if (!File.Exists(xmlFile)) return new List<RemoteSQL>();
-            XDocument xdso = XDocument.Load(xmlFile);
+            XDocument doc = XDocument.Load(xmlFile);
             // XDocument.Load throws rather than returning null, so a damaged file ends the cycle
             // in HandleAll's catch.
-            if (xdso == null) throw new Exception("RemoteSQL::LoadRemoteSQLFromFile: Failed to read file \"" + xmlFile + "\"");
-            XElement root = xdso.Element(tagRoot);
+            if (doc == null) throw new Exception("RemoteSQL::LoadRemoteSQLFromFile: Failed to read file \"" + xmlFile + "\"");
+            XElement root = doc.Element(tagRoot);
             if (root == null) throw new Exception("RemoteSQL::LoadRemoteSQLFromFile: No node \"root\"");
             return XElementToList(root);
         }
@@ -411,9 +411,9 @@ namespace TelmeNo
         {
             // This might come from Case or from file
 
-            XDocument xdso = XDocument.Parse(xml);
-            if (xdso == null) throw new Exception("RemoteSQL::ReadRemoteSQLFromXML: Failed to read xml \"" + xml + "\""); 
-            XElement root = xdso.Element(tagRoot);
+            XDocument doc = XDocument.Parse(xml);
+            if (doc == null) throw new Exception("RemoteSQL::ReadRemoteSQLFromXML: Failed to read xml \"" + xml + "\""); 
+            XElement root = doc.Element(tagRoot);
             if (root == null) throw new Exception("RemoteSQL::ReadRemoteSQLFromXML: No node \"root\"");
             return XElementToList(root);
         }
@@ -428,9 +428,9 @@ namespace TelmeNo
             List<RemoteSQL> lst = new List<RemoteSQL>();
             loadOldIds();
             bool oldIdAdded = false;
-            List<XElement> lsttask = root.Descendants(tagRemoteSQL).ToList();
-            if (lsttask == null || lsttask.Count == 0) return lst;
-            foreach (XElement el in lsttask)
+            List<XElement> elements = root.Descendants(tagRemoteSQL).ToList();
+            if (elements == null || elements.Count == 0) return lst;
+            foreach (XElement el in elements)
             {
                 #region Old Id
 
@@ -444,11 +444,11 @@ namespace TelmeNo
                     continue;
 
                 RqrStatus status = RqrStatus.New;
-                XElement rtNode = el.Element(tagStatus);
-                if (rtNode != null && !string.IsNullOrEmpty(rtNode.Value))
+                XElement statusNode = el.Element(tagStatus);
+                if (statusNode != null && !string.IsNullOrEmpty(statusNode.Value))
                 {
                     // Enum.Parse is case-sensitive here and also accepts a numeric text.
-                    status = (RqrStatus)Enum.Parse(typeof(RqrStatus), rtNode.Value);
+                    status = (RqrStatus)Enum.Parse(typeof(RqrStatus), statusNode.Value);
                 }
                                 
                 // An item that arrives already Sent is never handled. Its id is recorded and saved
@@ -463,54 +463,54 @@ namespace TelmeNo
 
                 #endregion
 
-                RemoteSQL rws = new RemoteSQL();
-                rws.Id = id;
-                rws.Status = status;
+                RemoteSQL item = new RemoteSQL();
+                item.Id = id;
+                item.Status = status;
 
                 XElement caseidNode = el.Element(tagCaseId);
                 if (caseidNode == null) throw new Exception("RemoteSQL: No node \"caseid\"");
-                rws.CaseId = Convert.ToInt32(caseidNode.Value);
-                if (!(rws.CaseId > 0)) throw new Exception("RemoteSQL: Bad CaseId \"" + rws.CaseId.ToString() + "\"");
+                item.CaseId = Convert.ToInt32(caseidNode.Value);
+                if (!(item.CaseId > 0)) throw new Exception("RemoteSQL: Bad CaseId \"" + item.CaseId.ToString() + "\"");
 
                 XElement odbcNode = el.Element(tagODBCS);
                 if (odbcNode == null) throw new Exception("RemoteSQL: No node \"odbcs\"");
-                rws.ODBCS = odbcNode.Value.Trim();
-                if (string.IsNullOrEmpty(rws.ODBCS)) throw new Exception("RemoteSQL: ODBC Connection String must be specified.");
+                item.ODBCS = odbcNode.Value.Trim();
+                if (string.IsNullOrEmpty(item.ODBCS)) throw new Exception("RemoteSQL: ODBC Connection String must be specified.");
 
                 XElement queryNode = el.Element(tagQuery);
                 if (queryNode == null) throw new Exception("RemoteSQL: No node \"query\"");
-                rws.Query = queryNode.Value.Trim();
-                if (string.IsNullOrEmpty(rws.Query)) throw new Exception("RemoteSQL: Query must be specified.");
+                item.Query = queryNode.Value.Trim();
+                if (string.IsNullOrEmpty(item.Query)) throw new Exception("RemoteSQL: Query must be specified.");
 
                 XElement parNode = el.Element(tagParams);
                 if (parNode == null) throw new Exception("RemoteSQL: No node \"params\"");
                 // This may be empty; HandleParams then adds no parameters.
-                rws.Params = parNode.Value.Trim();
+                item.Params = parNode.Value.Trim();
 
                 XElement typeNode = el.Element(tagQueryType);
                 if (typeNode == null) throw new Exception("RemoteSQL: No node \"querytype\"");
-                rws.QueryType = typeNode.Value.Trim();
+                item.QueryType = typeNode.Value.Trim();
 
                 XElement resultNode = el.Element(tagResultField);
                 if (resultNode == null) throw new Exception("RemoteSQL: No node \"resultfield\"");
-                rws.ResultField = resultNode.Value.Trim();
+                item.ResultField = resultNode.Value.Trim();
 
                 XElement errorNode = el.Element(tagErrorField);
                 if (errorNode == null) throw new Exception("RemoteSQL: No node \"errorfield\"");
-                rws.ErrorField = errorNode.Value.Trim();
+                item.ErrorField = errorNode.Value.Trim();
 
                 XElement rsltNode = el.Element(tagResult);
                 // Result and error are optional, since only items reloaded from the pending file
                 // carry them.
-                if (rsltNode != null) rws.Result = rsltNode.Value.Trim();
+                if (rsltNode != null) item.Result = rsltNode.Value.Trim();
                 XElement errNode = el.Element(tagError);
-                if (errNode != null) rws.Error = errNode.Value.Trim();
+                if (errNode != null) item.Error = errNode.Value.Trim();
 
                 XElement scrNode = el.Element(tagScript);
                 if (scrNode == null) throw new Exception("RemoteSQL: No node \"amodscript\"");
-                rws.Script = scrNode.Value.Trim();
+                item.Script = scrNode.Value.Trim();
 
-                lst.Add(rws);
+                lst.Add(item);
             }
             if (oldIdAdded) saveOldIds();
             return lst;
@@ -532,18 +532,18 @@ namespace TelmeNo
 
             XElement root = new XElement(tagRoot);
 
-            foreach (RemoteSQL te in lst)
+            foreach (RemoteSQL item in lst)
             {
-                if (oldIds.Contains(te.Id))
+                if (oldIds.Contains(item.Id))
                     continue;
-                if (te.Status == RqrStatus.Sent)
+                if (item.Status == RqrStatus.Sent)
                 {
-                    oldIds.Add(te.Id);
+                    oldIds.Add(item.Id);
                     oldIdAdded = true;
                     continue;
                 }
 
-                root.Add(te.ToXElement());
+                root.Add(item.ToXElement());
             }
 
             if (oldIdAdded) saveOldIds();
@@ -595,11 +595,11 @@ namespace TelmeNo
         /// </summary>
         static void  loadOldIds()
         {
-            string oldIdsfy = AgentTools.OldIdsFile;
+            string oldIdsFile = AgentTools.OldIdsFile;
             oldIds.Clear();
-            if (File.Exists(oldIdsfy))
+            if (File.Exists(oldIdsFile))
             {
-                string[] oldIdsa = File.ReadAllLines(oldIdsfy);
+                string[] oldIdsa = File.ReadAllLines(oldIdsFile);
                 if (oldIdsa != null)
                 {
                     foreach (string oi in oldIdsa)
@@ -626,8 +626,8 @@ namespace TelmeNo
             {
                 sbra.Append(id.ToString() + Environment.NewLine);
             }
-            string oldIdsfy = AgentTools.OldIdsFile;
-            File.WriteAllText(oldIdsfy, sbra.ToString());
+            string oldIdsFile = AgentTools.OldIdsFile;
+            File.WriteAllText(oldIdsFile, sbra.ToString());
         }
         #endregion 
 
